@@ -32,5 +32,35 @@ namespace Game5S.Localization {
                 resourceCulture = value;
             }
         }
+        
+        internal static string AlertVolverInicio {
+            get {
+                return ResourceManager.GetString("AlertVolverInicio", resourceCulture);
+            }
+        }
+        
+        internal static string DeseaContinuar {
+            get {
+                return ResourceManager.GetString("DeseaContinuar", resourceCulture);
+            }
+        }
+        
+        internal static string GRAL_Aceptar {
+            get {
+                return ResourceManager.GetString("GRAL_Aceptar", resourceCulture);
+            }
+        }
+        
+        internal static string GRAL_Cancelar {
+            get {
+                return ResourceManager.GetString("GRAL_Cancelar", resourceCulture);
+            }
+        }
+        
+        internal static string Opcion3 {
+            get {
+                return ResourceManager.GetString("Opcion3", resourceCulture);
+            }
+        }
     }
 }

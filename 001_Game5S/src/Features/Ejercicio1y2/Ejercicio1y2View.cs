@@ -7,7 +7,6 @@ using Xamarin.Essentials;
 using System.Timers;
 using Game5S.Base;
 using Game5S.Localization;
-using weldeLix.Stops;
 
 namespace Game5S.Features.Ejercicio1y2
 {

@@ -5,7 +5,6 @@ using Game5S.Base;
 using Xamarin.Forms;
 using System;
 using Game5S.Common;
-using weldeLix.Stops;
 using System.Collections.Generic;
 
 namespace Game5S.Features.Ejercicio1y2

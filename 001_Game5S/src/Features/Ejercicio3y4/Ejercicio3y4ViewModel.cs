@@ -21,6 +21,11 @@ namespace Game5S.Features.Ejercicio3y4
         public abstract List<Label> GetLabelList();
         public abstract int numEjercicio();
 
+        /// <summary>
+        /// A number missing from the board, skipped in the sequence; none by default.
+        /// </summary>
+        protected virtual string NumeroPerdido => null;
+
         #endregion
         #region Methods
         public Command Numero_TappedCommand { get; set; }
@@ -76,6 +81,10 @@ namespace Game5S.Features.Ejercicio3y4
             if (label.Text == caracteres_pulsar[currentNumber] && label.Text != "20")
             {
                 currentNumber++;
+                if (caracteres_pulsar[currentNumber] == NumeroPerdido)
+                {
+                    currentNumber++;
+                }
                 label.TextColor = Color.Green;
                 label.IsEnabled = false;
             }
