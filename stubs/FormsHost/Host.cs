@@ -305,7 +305,7 @@ namespace FormsHost
         /// </summary>
         void Settle()
         {
-            Thread.Sleep(300);
+            Thread.Sleep(100);
             loop.Send(() => Print(false));
         }
 

@@ -96,13 +96,13 @@ namespace Game5S.Features.OrdenadoEjercicio6
         {
            
             // A wrong label is ignored; only the expected character advances the position.
-            if (label.Text == caracteres_pulsar[currentNumber])
+            if (currentNumber < caracteres_pulsar.Length && label.Text == caracteres_pulsar[currentNumber])
             {
                 currentNumber++;
                 label.TextColor = Color.Green;
-                // The lost number is skipped automatically so it never has to be tapped; reading
-                // the next slot assumes the array continues past the tapped character.
-                if (caracteres_pulsar[currentNumber] == GlobalKeys.numeroPerdido)
+                // The lost number is skipped automatically so it never has to be tapped; after
+                // the last number there is no next slot to read.
+                if (currentNumber < caracteres_pulsar.Length && caracteres_pulsar[currentNumber] == GlobalKeys.numeroPerdido)
                 {
                     currentNumber++; //Se salta el número perdido
                 }

@@ -1,0 +1,129 @@
+using System;
+using System.Globalization;
+using System.Threading.Tasks;
+using Game5S.Common;
+using Game5S.Controls;
+using Game5S.Features.ComoPulsar;
+using Game5S.Features.Main;
+using Game5S.Helpers.Extensions;
+using Game5S.Models;
+using Game5S.Services;
+using Rg.Plugins.Popup.Services;
+using Xamarin.Essentials;
+using Xunit;
+
+namespace Game5S.Tests
+{
+    public class MenuTests
+    {
+        static string Shown(int number) => number == 6 || number == 9 ? number + "." : number.ToString();
+
+        [Fact]
+        public void StartFadesTheSplashIntoTheMenuAndResetsTheRound()
+        {
+            GlobalKeys.Entries = null;
+            var phone = new Phone();
+
+            Assert.DoesNotContain("[Practicar]", phone.Screen());
+            phone.Do("wait 3");
+            var screen = phone.Screen();
+            Assert.Contains("Juego 5S", screen);
+            Assert.Contains("[Practicar]", screen);
+            var viewModel = (MainPageViewModel)Assert.IsType<MainPage>(phone.Host.TopPage).BindingContext;
+            Assert.True(viewModel.PrimerAcceso);
+            Assert.True(viewModel.PopupEnabled);
+            Assert.Empty(GlobalKeys.GamePhases);
+            Assert.Empty(GlobalKeys.Entries);
+            Assert.Empty(phone.Host.Errors);
+        }
+
+        [Fact]
+        public void EachRowOpensItsOwnPopupAndAceptarClosesIt()
+        {
+            var phone = new Phone();
+            phone.Do("wait 3");
+            var viewModel = (MainPageViewModel)phone.Host.TopPage.BindingContext;
+            var rows = new[] { "cabecera", "s1", "s2", "s3", "s4", "s5" };
+            var titles = new[] { "El método 5S", "1ªS Seiri: Clasificar", "2ªS Seiton: Ordenar", "3ªS Seiso: Limpiar", "4ªS Seiketsu: Estandarizar", "5ªS Shitsuke: Disciplina" };
+
+            for (int row = 0; row < rows.Length; row++)
+            {
+                phone.Do("tap " + rows[row]);
+                var popup = Assert.IsType<CustomPopUp>(Assert.Single(PopupNavigation.Instance.PopupStack));
+                Assert.Equal(titles[row], popup.TitleText);
+                Assert.False(string.IsNullOrEmpty(popup.MessageText));
+                Assert.False(viewModel.PopupEnabled);
+
+                phone.Do("tap Aceptar");
+                Assert.Empty(PopupNavigation.Instance.PopupStack);
+                Assert.True(viewModel.PopupEnabled);
+            }
+            Assert.Empty(phone.Host.Errors);
+        }
+
+        [Fact]
+        public async Task ASecondPopupRequestIsDroppedWhileOneIsOpen()
+        {
+            var phone = new Phone();
+            phone.Do("wait 3", "tap s1");
+            var accepted = false;
+
+            await new CustomPopUpService().OpenPopUpAsync(new CustomPopUpInitializeParameters { Title = "Otro" }, () => accepted = true);
+
+            var popup = Assert.IsType<CustomPopUp>(Assert.Single(PopupNavigation.Instance.PopupStack));
+            Assert.Equal("1ªS Seiri: Clasificar", popup.TitleText);
+            Assert.False(accepted);
+        }
+
+        [Fact]
+        public void TutorialMarksTheAppInfoSeenOnlyWhenTappedInOrder()
+        {
+            var phone = new Phone();
+            phone.Do("wait 3", "tap InfoIcon");
+            var tutorial = (ComoPulsarViewViewModel)Assert.IsType<ComoPulsarView>(phone.Host.TopPage).BindingContext;
+
+            phone.Do("tap " + Shown(tutorial.mayor));
+            Assert.False(tutorial.menorpulsado);
+            phone.Do("tap " + Shown(tutorial.menor));
+            Assert.True(tutorial.menorpulsado);
+            Assert.False(Preferences.ContainsKey(GlobalKeys.IsAppInfoShowedKey));
+            phone.Do("tap " + Shown(tutorial.mayor));
+            Assert.True(Preferences.ContainsKey(GlobalKeys.IsAppInfoShowedKey));
+
+            phone.Do("tap Volver");
+            Assert.IsType<MainPage>(phone.Host.TopPage);
+            var restarted = new Phone(phone.DataFolder);
+            Assert.False(((MainPageViewModel)restarted.Host.TopPage.BindingContext).PrimerAcceso);
+        }
+
+        [Fact]
+        public void BackOnAGameScreenAsksBeforeReturningToTheMenu()
+        {
+            var phone = new Phone();
+            phone.Do("wait 3", "tap Practicar", "back");
+            Assert.Contains("ALERT Volver al inicio", phone.Output.ToString());
+
+            phone.Do("no");
+            Assert.IsType<ComoPulsarView>(phone.Host.TopPage);
+            phone.Do("back", "yes");
+            Assert.IsType<MainPage>(phone.Host.TopPage);
+            Assert.Empty(phone.Host.Errors);
+        }
+
+        [Fact]
+        public void TranslationsFallBackToSpanishAndAMissingKeyThrows()
+        {
+            var culture = CultureInfo.CurrentUICulture;
+            CultureInfo.CurrentUICulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("Practicar", new TranslateExtension { Text = "Practicar" }.ProvideValue(null));
+                Assert.Throws<ArgumentException>(() => new TranslateExtension { Text = "NoExiste" }.ProvideValue(null));
+            }
+            finally
+            {
+                CultureInfo.CurrentUICulture = culture;
+            }
+        }
+    }
+}

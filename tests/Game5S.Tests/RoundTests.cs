@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Game5S.Common;
+using Game5S.Features.ComoPulsar;
+using Game5S.Features.Contactar;
+using Game5S.Features.Ejercicio1y2;
+using Game5S.Features.Ejercicio3y4;
+using Game5S.Features.Ejercicio5;
+using Game5S.Features.Ejercicio6;
+using Game5S.Features.ExplicacionEjercicio;
+using Game5S.Features.Main;
+using Game5S.Features.Message;
+using Game5S.Features.OpcionesPopup;
+using Game5S.Features.OrdenadoEjercicio6;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Game5S.Tests
+{
+    public class RoundTests
+    {
+        static string Shown(int number) => number == 6 || number == 9 ? number + "." : number.ToString();
+
+        [Fact]
+        public void PracticarRunsEveryPhaseInOrderBackToTheMenu()
+        {
+            var phone = new Phone();
+            phone.Do("wait 3", "tap Practicar");
+            var tutorial = (ComoPulsarViewViewModel)Assert.IsType<ComoPulsarView>(phone.Host.TopPage).BindingContext;
+            phone.Do("tap " + Shown(tutorial.menor), "tap " + Shown(tutorial.mayor));
+
+            var boards = new[]
+            {
+                typeof(Ejercicio1y2View<Ejercicio1ViewModel>), typeof(Ejercicio1y2View<Ejercicio2ViewModel>),
+                typeof(Ejercicio3y4View<Ejercicio3ViewModel>), typeof(Ejercicio3y4View<Ejercicio4ViewModel>),
+                typeof(Ejercicio5View), typeof(Ejercicio6View)
+            };
+            for (int phase = 0; phase < boards.Length; phase++)
+            {
+                var explanation = Assert.IsType<ExplicacionEjercicioView>(phone.Host.TopPage);
+                Assert.Equal((phase + 1).ToString(), ((ExplicacionEjercicioViewModel)explanation.BindingContext).Name);
+                phone.Do("tap Start!", "tap 20");
+                Assert.IsType(boards[phase], phone.Host.TopPage);
+
+                foreach (var number in GlobalKeys.Caracteres_pulsar)
+                {
+                    phone.Do("tap " + number);
+                }
+                if (phase < 5)
+                {
+                    Assert.IsType<MessageViewFixed>(phone.Host.TopPage);
+                    phone.Do("tap Continuar");
+                }
+            }
+
+            Assert.IsType<OrdenadoEjercicio6View>(phone.Host.TopPage);
+            Assert.Equal(new[] { "Inicio", "1ªS", "2ªS", "3ªS", "4ªS", "5ªS" }, GlobalKeys.Entries.Select(e => e.Label));
+            foreach (var number in GlobalKeys.Caracteres_pulsar)
+            {
+                phone.Do("tap " + number);
+            }
+            phone.Do("wait 5");
+            var quiz = Assert.IsType<OpcionesPopupView>(phone.Host.TopPage);
+            phone.Do("wait 2", "tap Porque hay menos números");
+            Assert.Same(quiz, phone.Host.TopPage);
+            Assert.Equal(Color.Red, quiz.FindByName<Button>("botonOP1").BackgroundColor);
+
+            phone.Do("tap Porque los números están ordenados");
+            Assert.IsType<ContactarView>(phone.Host.TopPage);
+            phone.Do("tap Descubre más sobre el método 5S en nuestra web", "tap correo", "tap shareIcon", "tap Continuar");
+            Assert.IsType<MainPage>(phone.Host.TopPage);
+            Assert.Empty(phone.Host.Errors);
+        }
+
+        [Fact]
+        public async Task TheLostNumberIsSkippedEvenWithItsDot()
+        {
+            new Phone();
+            GlobalKeys.numeroPerdido = "6.";
+            var board = new Ejercicio6ViewModel();
+            board.Start_timer();
+
+            foreach (var number in new[] { "1", "2", "3", "4", "5" })
+            {
+                await board.Numero_Tapped(new Label { Text = number });
+            }
+            var seven = new Label { Text = "7" };
+            await board.Numero_Tapped(seven);
+
+            Assert.Equal(Color.Green, seven.TextColor);
+            board.Stop_timer();
+        }
+    }
+}
