@@ -114,7 +114,24 @@ namespace FormsHost
 
         public Ticker CreateTicker() => new LoopTicker(loop);
 
-        public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
+        /// <summary>
+        /// Every assembly of the app, as a phone's package holds them, so DependencyService finds
+        /// the registrations of libraries not yet used.
+        /// </summary>
+        public Assembly[] GetAssemblies()
+        {
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+            {
+                try
+                {
+                    Assembly.LoadFrom(file);
+                }
+                catch (BadImageFormatException)
+                {
+                }
+            }
+            return AppDomain.CurrentDomain.GetAssemblies();
+        }
 
         public string GetHash(string input) => GetMD5Hash(input);
 

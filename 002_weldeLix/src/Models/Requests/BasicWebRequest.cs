@@ -1,6 +1,5 @@
 using System;
 using weldeLix.Services.WebRequests;
-using weldeLix.Services.WebRequests.Interfaces;
 
 namespace weldeLix.Models.Requests
 {

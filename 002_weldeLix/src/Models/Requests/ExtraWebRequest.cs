@@ -1,5 +1,4 @@
 using weldeLix.Services.WebRequests;
-using weldeLix.Services.WebRequests.Interfaces;
 
 namespace weldeLix.Models.Requests
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using weldeLix.Services.Synchronization;
-using weldeLix.Services.WebRequests.Interfaces;
 
 namespace weldeLix.Models.Requests
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using weldeLix.Models.DOs;
 using weldeLix.Services.Synchronization;
 using weldeLix.Services.WebRequests;
-using weldeLix.Services.WebRequests.Interfaces;
 using Newtonsoft.Json;
 
 namespace weldeLix.Models.Requests

@@ -16,7 +16,7 @@ namespace weldeLix.Services.WebRequests
         /// <summary>
         /// Reports whether the uid was removed and returns the requests still queued.
         /// </summary>
-        Task<(bool removed, List<Models.WebRequest> remains)> TryRemoveRequest(string uid);
+        Task<(bool itWasRemoved, List<Models.WebRequest> ChainRemoved)> TryRemoveRequest(string uid);
         Models.WebRequest GetRequest(string uid);
     }
 }

@@ -73,7 +73,7 @@ namespace weldeLix.Services.WebRequests {
                     }, async (error, requestError, message) =>
                     {
                         await OnRegisterEnded(token);
-                    }, forceRegister: true);
+                    }, force_register: true);
                 }
                 else
                 {

@@ -2,7 +2,6 @@ using weldeLix.Models.DOs;
 using weldeLix.Services.Login.LoginRalsaren;
 using weldeLix.Services.Login.LoginServicios;
 using weldeLix.Services.Registration;
-using weldeLix.Services.StorageManager;
 using System;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -507,20 +506,20 @@ namespace weldeLix.Services.Login.Control
                     await LoginManager.Instance.CheckLogin(user, pass, new TimeSpan(LoginValidityDays, 0, 0, 0)) :
                     await LoginManager.Instance.CheckLogin(user, pass);
 
-                // Only LoginOK is handled here by invoking OnLoginOk directly; every other listed
+                // Only Ok is handled here by invoking OnLoginOk directly; every other listed
                 // result falls back to a full LoginManager login, whose outcome arrives through
                 // _OnLoginOK or _OnLoginError. A result not listed here leaves the button hidden
                 // and the spinner running.
                 switch (logoutOk)
                 {
-                    case LoginManager.LoginCheckResult.LoginOK:
+                    case LoginManager.LoginCheckResult.Ok:
                         this.OnLoginOk?.Invoke(login);
                         break;
 
-                    case LoginManager.LoginCheckResult.NoValidLogin:
-                    case LoginManager.LoginCheckResult.NoSavedLogin:
-                    case LoginManager.LoginCheckResult.ExpiredLogin:
-                    case LoginManager.LoginCheckResult.WrongLoginData:
+                    case LoginManager.LoginCheckResult.UserChanged:
+                    case LoginManager.LoginCheckResult.NoLoginSaved:
+                    case LoginManager.LoginCheckResult.SavedLoginExpired:
+                    case LoginManager.LoginCheckResult.PassChanged:
                         // This call is not awaited, so _MakeLogin returns while the request is
                         // still in flight; the spinner stays visible until a callback restores the
                         // button.
