@@ -373,7 +373,7 @@ namespace FormsHost
                 case Button button:
                     return string.IsNullOrEmpty(button.Text) ? string.Empty : $"[{button.Text}]";
                 case ImageButton imageButton:
-                    return $"[({ImageName(imageButton)})]";
+                    return ImageName(imageButton) == null ? string.Empty : $"[({ImageName(imageButton)})]";
                 case Image image:
                     return ImageName(image) == null ? string.Empty : $"({ImageName(image)})";
                 case Entry entry:
