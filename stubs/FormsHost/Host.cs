@@ -80,28 +80,31 @@ namespace FormsHost
         }
 
         /// <summary>
-        /// Runs one typed command: tap TEXT, type PLACEHOLDER TEXT, back, yes, no, wait SECONDS,
-        /// show. The screen is printed when the page on top changes.
+        /// Runs typed commands, one after the other: tap TEXT, type PLACEHOLDER TEXT, back, yes,
+        /// no, wait SECONDS, show. The screen is printed when the page on top changes.
         /// </summary>
-        public void Do(string command)
+        public void Do(params string[] commands)
         {
-            var parts = command.Trim().Split(new[] { ' ' }, 2);
-            var argument = parts.Length > 1 ? parts[1] : string.Empty;
-            switch (parts[0])
+            foreach (var command in commands)
             {
-                case "wait":
-                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(argument, CultureInfo.InvariantCulture)));
-                    break;
-                case "show":
-                    loop.Send(() => Print(true));
-                    return;
-                case "":
-                    return;
-                default:
-                    loop.Send(() => Run(parts[0], argument));
-                    break;
+                var parts = command.Trim().Split(new[] { ' ' }, 2);
+                var argument = parts.Length > 1 ? parts[1] : string.Empty;
+                switch (parts[0])
+                {
+                    case "wait":
+                        Thread.Sleep(TimeSpan.FromSeconds(double.Parse(argument, CultureInfo.InvariantCulture)));
+                        break;
+                    case "show":
+                        loop.Send(() => Print(true));
+                        continue;
+                    case "":
+                        continue;
+                    default:
+                        loop.Send(() => Run(parts[0], argument));
+                        break;
+                }
+                Settle();
             }
-            Settle();
         }
 
         void Run(string verb, string argument)

@@ -22,13 +22,7 @@ namespace Game5S.Tests
 
         public Host Host { get; }
 
-        public void Do(params string[] commands)
-        {
-            foreach (var command in commands)
-            {
-                Host.Do(command);
-            }
-        }
+        public void Do(params string[] commands) => Host.Do(commands);
 
         public string Screen()
         {

@@ -92,9 +92,6 @@ namespace weldeLix.Tests
         [Fact]
         public void InternetConnectionManagerRaisesItsEventOnlyOnARealChange()
         {
-            var platform = (InternetConnectionManagerPlatform)DependencyService.Get<IInternetConnectionManager>();
-            var subject = (System.Reactive.Subjects.Subject<(bool, string)>)typeof(InternetConnectionManagerPlatform)
-                .GetField("_internetStatusChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(platform);
             var manager = InternetConnectionManager.Instance;
             var (connected, type) = (manager.Connected, manager.ConnectionType);
             var changes = new List<bool>();
@@ -102,15 +99,15 @@ namespace weldeLix.Tests
             manager.OnConnectionChangedEvent += handler;
             try
             {
-                subject.OnNext((connected, type));
-                subject.OnNext((!connected, type));
-                subject.OnNext((!connected, type));
+                Forms.Connectivity(connected, type);
+                Forms.Connectivity(!connected, type);
+                Forms.Connectivity(!connected, type);
                 Assert.Equal(new[] { !connected }, changes);
                 Assert.Equal(!connected, manager.Connected);
             }
             finally
             {
-                subject.OnNext((connected, type));
+                Forms.Connectivity(connected, type);
                 manager.OnConnectionChangedEvent -= handler;
             }
         }

@@ -29,9 +29,10 @@ namespace weldeLix.Platform
         public override async Task MakeRequest(WebRequest request)
         {
             _requests[request.ID] = request;
-            // Requests queued together are all pending before any of them is looked at, so a
-            // request queued before the one it waits for still waits.
-            await Task.Yield();
+            // Requests queued together (DataSyncManager queues the waiting ones first) are all
+            // pending before any of them is looked at, so a request queued before the one it
+            // waits for still waits.
+            await Task.Delay(20);
             await _lock.WaitAsync();
             bool blocked;
             try
