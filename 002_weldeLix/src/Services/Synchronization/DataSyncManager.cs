@@ -291,6 +291,8 @@ namespace weldeLix.Services.Synchronization
             // "connected" event does not re-run waiting syncs.
             if ((_connected != connected) && connected)
             {
+                // The waiting syncs check _connected, so it is set before they resume.
+                _connected = connected;
                 // Not awaited, so an exception thrown while the resumed sync runs does not reach
                 // this handler.
                 _ThrowWaitingProcesses();
