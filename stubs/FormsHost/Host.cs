@@ -155,7 +155,7 @@ namespace FormsHost
         /// </summary>
         void Tap(string text)
         {
-            var target = Visible(TopPage).Where(e => e.Opacity > 0).FirstOrDefault(e => Text(e) == text || ImageName(e) == text);
+            var target = Visible(TopPage).FirstOrDefault(e => Text(e) == text || ImageName(e) == text);
             if (target == null)
             {
                 output.WriteLine($"nothing shows '{text}'");
@@ -342,7 +342,7 @@ namespace FormsHost
         void PrintChildren(Element parent)
         {
             var line = new List<string>();
-            foreach (var child in ((IElementController)parent).LogicalChildren.OfType<VisualElement>().Where(v => v.IsVisible && v.Opacity > 0))
+            foreach (var child in ((IElementController)parent).LogicalChildren.OfType<VisualElement>().Where(v => v.IsVisible))
             {
                 var token = Token(child);
                 if (token == null)

@@ -10,6 +10,7 @@ using Game5S.Models;
 using Game5S.Services;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
+using Xamarin.Forms;
 using Xunit;
 
 namespace Game5S.Tests
@@ -24,12 +25,15 @@ namespace Game5S.Tests
             GlobalKeys.Entries = null;
             var phone = new Phone();
 
-            Assert.DoesNotContain("[Practicar]", phone.Screen());
-            phone.Do("wait 3");
             var screen = phone.Screen();
             Assert.Contains("Juego 5S", screen);
             Assert.Contains("[Practicar]", screen);
-            var viewModel = (MainPageViewModel)Assert.IsType<MainPage>(phone.Host.TopPage).BindingContext;
+            var menu = Assert.IsType<MainPage>(phone.Host.TopPage);
+            Assert.Equal(0, menu.FindByName<Grid>("Pantalla").Opacity);
+            phone.Do("wait 3");
+            Assert.Equal(1, menu.FindByName<Grid>("Pantalla").Opacity);
+            Assert.Equal(0, menu.FindByName<Grid>("SplashGrid").Opacity);
+            var viewModel = (MainPageViewModel)menu.BindingContext;
             Assert.True(viewModel.PrimerAcceso);
             Assert.True(viewModel.PopupEnabled);
             Assert.Empty(GlobalKeys.GamePhases);
