@@ -10,11 +10,8 @@ namespace Rg.Plugins.Popup.Enums
 {
     public enum MoveAnimationOptions
     {
-        Center,
         Left,
-        Right,
-        Top,
-        Bottom
+        Right
     }
 }
 

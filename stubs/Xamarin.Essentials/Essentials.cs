@@ -45,16 +45,10 @@ namespace Xamarin.Essentials
 
     public struct DisplayInfo
     {
-        public DisplayInfo(double width, double height, DisplayOrientation orientation)
+        public DisplayInfo(DisplayOrientation orientation)
         {
-            Width = width;
-            Height = height;
             Orientation = orientation;
         }
-
-        public double Width { get; }
-
-        public double Height { get; }
 
         public DisplayOrientation Orientation { get; }
     }
@@ -71,7 +65,7 @@ namespace Xamarin.Essentials
 
     public static class DeviceDisplay
     {
-        public static DisplayInfo MainDisplayInfo { get; } = new DisplayInfo(360, 640, DisplayOrientation.Portrait);
+        public static DisplayInfo MainDisplayInfo { get; } = new DisplayInfo(DisplayOrientation.Portrait);
 
         // The host's screen never turns.
         public static event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
