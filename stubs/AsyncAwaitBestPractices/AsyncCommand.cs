@@ -1,7 +1,6 @@
 // Stand-in for the AsyncAwaitBestPractices package (not served here): fire-and-forget tasks and
 // an ICommand that runs an asynchronous method.
 using System;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows.Input;
 
@@ -11,14 +10,7 @@ namespace AsyncAwaitBestPractices
     {
         public static async void SafeFireAndForget(this Task task)
         {
-            try
-            {
-                await task;
-            }
-            catch (Exception e)
-            {
-                Trace.WriteLine(e);
-            }
+            await task;
         }
     }
 }

@@ -20,6 +20,7 @@ namespace FormsHost
         readonly TextWriter output;
         readonly Rectangle screen = new Rectangle(0, 0, 360, 640);
         NavigationPage observedNavigation;
+        Page shownNavigationPage;
         Page shownPage;
         AlertArguments pendingAlert;
 
@@ -127,7 +128,14 @@ namespace FormsHost
                     break;
                 case "back":
                     var popup = PopupNavigation.Instance.PopupStack.LastOrDefault();
-                    if (popup != null ? !popup.SendBackButtonPressed() && PopupNavigation.Instance.PopAsync() != null : !App.MainPage.SendBackButtonPressed())
+                    if (popup != null)
+                    {
+                        if (!popup.SendBackButtonPressed())
+                        {
+                            PopupNavigation.Instance.PopAsync();
+                        }
+                    }
+                    else if (!App.MainPage.SendBackButtonPressed())
                     {
                         output.WriteLine("(back on the first page: the app would close)");
                     }
@@ -247,6 +255,7 @@ namespace FormsHost
             }
             shownPage = App.MainPage;
             observedNavigation = App.MainPage as NavigationPage;
+            shownNavigationPage = observedNavigation?.CurrentPage;
             if (observedNavigation != null)
             {
                 observedNavigation.PropertyChanged += OnNavigationChanged;
@@ -259,13 +268,11 @@ namespace FormsHost
         {
             if (e.PropertyName == nameof(NavigationPage.CurrentPage))
             {
-                var page = observedNavigation.CurrentPage;
-                foreach (var other in observedNavigation.Pages.Where(p => p != page))
-                {
-                    other.SendDisappearing();
-                }
+                // The page that was on top disappears, whether it was covered, popped or replaced.
+                shownNavigationPage?.SendDisappearing();
+                shownNavigationPage = observedNavigation.CurrentPage;
                 Prepare();
-                page.SendAppearing();
+                shownNavigationPage.SendAppearing();
             }
         }
 

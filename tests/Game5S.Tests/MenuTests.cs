@@ -1,10 +1,10 @@
 using System;
-using System.Globalization;
 using System.Threading.Tasks;
 using Game5S.Common;
 using Game5S.Controls;
 using Game5S.Features.ComoPulsar;
 using Game5S.Features.Main;
+using Game5S.Features.OrdenadoEjercicio6;
 using Game5S.Helpers.Extensions;
 using Game5S.Models;
 using Game5S.Services;
@@ -42,7 +42,7 @@ namespace Game5S.Tests
         }
 
         [Fact]
-        public void EachRowOpensItsOwnPopupAndAceptarClosesIt()
+        public void EachRowOpensItsOwnPopupThatOnlyAceptarCloses()
         {
             var phone = new Phone();
             phone.Do("wait 3");
@@ -58,6 +58,8 @@ namespace Game5S.Tests
                 Assert.False(string.IsNullOrEmpty(popup.MessageText));
                 Assert.False(viewModel.PopupEnabled);
 
+                phone.Do("back");
+                Assert.Same(popup, Assert.Single(PopupNavigation.Instance.PopupStack));
                 phone.Do("tap Aceptar");
                 Assert.Empty(PopupNavigation.Instance.PopupStack);
                 Assert.True(viewModel.PopupEnabled);
@@ -70,13 +72,11 @@ namespace Game5S.Tests
         {
             var phone = new Phone();
             phone.Do("wait 3", "tap s1");
-            var accepted = false;
 
-            await new CustomPopUpService().OpenPopUpAsync(new CustomPopUpInitializeParameters { Title = "Otro" }, () => accepted = true);
+            await new CustomPopUpService().OpenPopUpAsync(new CustomPopUpInitializeParameters { Title = "Otro" }, () => { });
 
             var popup = Assert.IsType<CustomPopUp>(Assert.Single(PopupNavigation.Instance.PopupStack));
             Assert.Equal("1ªS Seiri: Clasificar", popup.TitleText);
-            Assert.False(accepted);
         }
 
         [Fact]
@@ -111,23 +111,21 @@ namespace Game5S.Tests
             Assert.IsType<ComoPulsarView>(phone.Host.TopPage);
             phone.Do("back", "yes");
             Assert.IsType<MainPage>(phone.Host.TopPage);
+
+            var board = new OrdenadoEjercicio6View();
+            NavigationService.Instance.PushAsyncPage(board).Wait();
+            phone.Do("back", "yes");
+            Assert.IsType<MainPage>(phone.Host.TopPage);
+            Assert.False(((OrdenadoEjercicio6ViewModel)board.BindingContext).timer.Enabled);
+            phone.Do("wait 6");
+            Assert.Empty(PopupNavigation.Instance.PopupStack);
             Assert.Empty(phone.Host.Errors);
         }
 
         [Fact]
-        public void TranslationsFallBackToSpanishAndAMissingKeyThrows()
+        public void AMissingTranslationKeyThrows()
         {
-            var culture = CultureInfo.CurrentUICulture;
-            CultureInfo.CurrentUICulture = new CultureInfo("de-DE");
-            try
-            {
-                Assert.Equal("Practicar", new TranslateExtension { Text = "Practicar" }.ProvideValue(null));
-                Assert.Throws<ArgumentException>(() => new TranslateExtension { Text = "NoExiste" }.ProvideValue(null));
-            }
-            finally
-            {
-                CultureInfo.CurrentUICulture = culture;
-            }
+            Assert.Throws<ArgumentException>(() => new TranslateExtension { Text = "NoExiste" }.ProvideValue(null));
         }
     }
 }

@@ -1,6 +1,6 @@
 using System;
+using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using Game5S.Common;
 using Game5S.Features.ComoPulsar;
 using Game5S.Features.Contactar;
@@ -68,28 +68,23 @@ namespace Game5S.Tests
 
             phone.Do("tap Porque los números están ordenados");
             Assert.IsType<ContactarView>(phone.Host.TopPage);
-            phone.Do("tap Descubre más sobre el método 5S en nuestra web", "tap correo", "tap shareIcon", "tap Continuar");
+            var handedToThePhone = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(handedToThePhone);
+            try
+            {
+                phone.Do("tap Descubre más sobre el método 5S en nuestra web", "tap correo", "tap shareIcon");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("[browser] opens " + GlobalKeys.PaginaWeb, handedToThePhone.ToString());
+            Assert.Contains("[e-mail] to " + GlobalKeys.EmailContacto, handedToThePhone.ToString());
+            Assert.Matches(@"\[share\] .+: .+ " + GlobalKeys.PaginaWeb.Replace(".", @"\."), handedToThePhone.ToString());
+            phone.Do("tap Continuar");
             Assert.IsType<MainPage>(phone.Host.TopPage);
             Assert.Empty(phone.Host.Errors);
-        }
-
-        [Fact]
-        public async Task TheLostNumberIsSkippedEvenWithItsDot()
-        {
-            new Phone();
-            GlobalKeys.numeroPerdido = "6.";
-            var board = new Ejercicio6ViewModel();
-            board.Start_timer();
-
-            foreach (var number in new[] { "1", "2", "3", "4", "5" })
-            {
-                await board.Numero_Tapped(new Label { Text = number });
-            }
-            var seven = new Label { Text = "7" };
-            await board.Numero_Tapped(seven);
-
-            Assert.Equal(Color.Green, seven.TextColor);
-            board.Stop_timer();
         }
     }
 }

@@ -16,6 +16,8 @@ namespace Game5S.Controls
 
         public CustomPopUp()
         {
+            // Only its buttons close it; CustomPopUpService pops it in their callbacks.
+            CloseWhenBackgroundIsClicked = false;
             titleLabel.Style = (Style)Application.Current.Resources["TitleMedium"];
             messageLabel.Style = (Style)Application.Current.Resources["TextLineMedium"];
             acceptedButton.Clicked += (sender, e) => Accepted?.Invoke();
@@ -76,5 +78,7 @@ namespace Game5S.Controls
         public Action Accepted { get; set; }
 
         public Action Cancelled { get; set; }
+
+        protected override bool OnBackButtonPressed() => true;
     }
 }
