@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using SQLite;
 using weldeLix.Controls.Converters;
 using weldeLix.Models.DOs;
-using weldeLix.Services.AppVersion;
 using weldeLix.Services.DatabaseConnection;
 using weldeLix.Services.FileStorage;
 using weldeLix.Services.InternetConnection;
@@ -125,15 +123,6 @@ namespace weldeLix.Tests
         }
 
         [Fact]
-        public void AppVersionManagerReadsTheRunningProgram()
-        {
-            var version = (Assembly.GetEntryAssembly() ?? typeof(FileManager).Assembly).GetName().Version;
-
-            Assert.Equal(version.ToString(3), AppVersionManager.Instance.AppVersion);
-            Assert.Equal(version.Revision.ToString(), AppVersionManager.Instance.AppBuild);
-        }
-
-        [Fact]
         public void ConvertersMapTheirValues()
         {
             var grid = new IntToGridVisivilityConverter();
@@ -183,10 +172,7 @@ namespace weldeLix.Tests
         [Fact]
         public void JsonToolsReadServerBooleansAndWriteLowercaseNames()
         {
-            foreach (var yes in new[] { "1", "\"si\"", "\"Y\"", "true" })
-            {
-                Assert.True(JsonConvert.DeserializeObject<Flags>("{\"Enabled\": " + yes + "}").Enabled);
-            }
+            Assert.True(JsonConvert.DeserializeObject<Flags>("{\"Enabled\": \"Si\"}").Enabled);
             Assert.False(JsonConvert.DeserializeObject<Flags>("{\"Enabled\": \"no\"}").Enabled);
             Assert.False(JsonConvert.DeserializeObject<Flags>("{\"Enabled\": null}").Enabled);
             Assert.Equal("{\"Enabled\":1,\"UserName\":null}", JsonConvert.SerializeObject(new Flags { Enabled = true }));

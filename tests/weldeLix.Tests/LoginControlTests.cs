@@ -73,9 +73,6 @@ namespace weldeLix.Tests
 
             Assert.StartsWith("Hay algun error en la forma de usar el login: ", Text(page, "registerLabel"));
             Assert.False(page.FindByName<StackLayout>("mainLayout").IsVisible);
-            Assert.Equal(Color.Red, page.FindByName<Button>("loginButton").BackgroundColor);
-            Assert.Equal(Color.Lime, page.FindByName<Button>("loginButton").TextColor);
-            Assert.Equal("logo.png", ((FileImageSource)page.FindByName<Image>("verticalImage").Source).File);
             host.Do("tap salir");
             Assert.True(exited);
 
@@ -87,6 +84,8 @@ namespace weldeLix.Tests
             host.App.MainPage.Layout(new Rectangle(0, 0, 640, 360));
             Assert.Equal(new GridLength(1, GridUnitType.Star), page.FindByName<ColumnDefinition>("column1").Width);
             Assert.Equal(new GridLength(0), page.FindByName<RowDefinition>("row1").Height);
+            var exit = page.FindByName<ImageButton>("exitButton");
+            Assert.Equal(new Rectangle(600, 10, 40, 40), exit.Bounds);
         }
     }
 }

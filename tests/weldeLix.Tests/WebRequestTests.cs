@@ -105,6 +105,10 @@ namespace weldeLix.Tests
             await Backend.Connect("otra-clave");
             Assert.Equal(RequestManager.RequestErrorType.BadSignature, (await Send(new BasicWebRequest(ModuleUrl("producto"), "{}", typeof(string)))).error);
             await Backend.Connect();
+
+            // A signed answer that the engine can't take, such as an empty object read as a server
+            // error without its error, still ends the request.
+            Assert.Equal(RequestManager.RequestErrorType.UnhandledException, (await Send(new BasicWebRequest(Backend.Fixed(200, "{}", signed: true), "{}", typeof(string)))).error);
         }
 
         [Fact]
@@ -172,8 +176,9 @@ namespace weldeLix.Tests
         public async Task RegistrationIsKeptEncryptedAndReadOnTheNextStart()
         {
             await Backend.Connect();
+            Backend.FirstStart();
+            await Backend.Connect();
             var token = await RegistrationManager.Instance.GetApiToken();
-            await Services.FileStorage.FileManager.Instance.WriteToFile(new { ApiToken = token, Enabled = "1" }, "reg.gd");
             var before = Backend.Server.Registrations;
 
             var restarted = (RegistrationManager)Activator.CreateInstance(typeof(RegistrationManager), nonPublic: true);

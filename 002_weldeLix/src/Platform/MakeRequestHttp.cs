@@ -136,10 +136,26 @@ namespace weldeLix.Platform
         }
 
         /// <summary>
+        /// Sends the request's pages; a failure the steps below do not name ends it as
+        /// UnhandledException, so no request stays pending.
+        /// </summary>
+        private async Task Send(WebRequest request)
+        {
+            try
+            {
+                await SendPages(request);
+            }
+            catch (Exception e)
+            {
+                Fail(RequestManager.RequestErrorType.UnhandledException, request, string.Empty, e.Message);
+            }
+        }
+
+        /// <summary>
         /// POSTs the request and hands its answer on; while the answer says there is more data,
         /// the next page goes the same way.
         /// </summary>
-        private async Task Send(WebRequest request)
+        private async Task SendPages(WebRequest request)
         {
             while (true)
             {
@@ -227,6 +243,11 @@ namespace weldeLix.Platform
 
         private void Fail(RequestManager.RequestErrorType error, WebRequest request, string body, string message = "")
         {
+            // A request taken out with TryRemoveRequest while in flight gets no answer.
+            if (!IsPending(request))
+            {
+                return;
+            }
             _requests.TryRemove(request.ID, out _);
             Device.BeginInvokeOnMainThread(() => request.OnFailed?.Invoke(error, request, body, message));
         }

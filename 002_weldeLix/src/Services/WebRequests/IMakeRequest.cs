@@ -14,7 +14,8 @@ namespace weldeLix.Services.WebRequests
         Task<object> ParseResponse(string result, Type type, bool ignoreMissingFields);
         Task UnlockRequests(Models.WebRequest request, object response, bool ended);
         /// <summary>
-        /// Reports whether the uid was removed and returns the requests still queued.
+        /// Reports whether the uid was removed and returns the removed chain: the request and those
+        /// that waited on it.
         /// </summary>
         Task<(bool itWasRemoved, List<Models.WebRequest> ChainRemoved)> TryRemoveRequest(string uid);
         Models.WebRequest GetRequest(string uid);
