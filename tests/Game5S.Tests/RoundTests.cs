@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using Game5S.Base;
 using Game5S.Common;
+using Game5S.Features;
 using Game5S.Features.ComoPulsar;
 using Game5S.Features.Contactar;
 using Game5S.Features.Ejercicio1y2;
@@ -13,6 +16,8 @@ using Game5S.Features.Main;
 using Game5S.Features.Message;
 using Game5S.Features.OpcionesPopup;
 using Game5S.Features.OrdenadoEjercicio6;
+using Game5S.Models;
+using Game5S.Services;
 using Xamarin.Forms;
 using Xunit;
 
@@ -85,6 +90,43 @@ namespace Game5S.Tests
             phone.Do("tap Continuar");
             Assert.IsType<MainPage>(phone.Host.TopPage);
             Assert.Empty(phone.Host.Errors);
+        }
+    
+        [Fact]
+        public void BoardClocksTickOnTheMainThreadAndTheQuizOpensAtFiveSeconds()
+        {
+            var phone = new Phone();
+            phone.Do("wait 3");
+            var ticksOffTheMainThread = 0;
+            foreach (var board in new ContentPage[] { new Ejercicio1y2View<Ejercicio1ViewModel>(), new Ejercicio3y4View<Ejercicio3ViewModel>(), new OrdenadoEjercicio6View() })
+            {
+                ((BaseViewModel)board.BindingContext).PropertyChanged += (sender, e) => ticksOffTheMainThread += Device.IsInvokeRequired ? 1 : 0;
+                NavigationService.Instance.PushAsyncPage(board).Wait();
+                phone.Do("wait 1.5");
+            }
+            phone.Do("wait 4");
+
+            Assert.IsType<OpcionesPopupView>(phone.Host.TopPage);
+            Assert.Equal(0, ticksOffTheMainThread);
+            Assert.Empty(phone.Host.Errors);
+        }
+
+        [Fact]
+        public void APhaseWhoseMessageQueueIsEmptyGoesOnToTheNextPhase()
+        {
+            var phone = new Phone();
+            phone.Do("wait 3");
+            GlobalKeys.GamePhases.Enqueue(new GamePhase { MessageQueue = new ConcurrentQueue<Mensaje>() });
+            GlobalKeys.GamePhases.Enqueue(new GamePhase { Name = "5", View = new Ejercicio5View(), ColorProgress = "#662483", MessageQueue = new ConcurrentQueue<Mensaje>() });
+            GlobalKeys.GamePhases.Enqueue(new GamePhase { View = new ContactarView() });
+            Device.InvokeOnMainThreadAsync(ManagerJuego.Instance.InitProcess).Wait();
+            phone.Do("tap Start!");
+            foreach (var number in GlobalKeys.Caracteres_pulsar)
+            {
+                phone.Do("tap " + number);
+            }
+
+            Assert.IsType<ContactarView>(phone.Host.TopPage);
         }
     }
 }

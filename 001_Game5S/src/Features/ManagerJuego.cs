@@ -74,11 +74,15 @@ namespace Game5S.Features
             else if (phase.MessageQueue != null)
             {
 
-                // With View null, the message chain starts here; an empty queue leaves the flow
-                // waiting with nothing pushed.
+                // With View null, the message chain starts here; an empty queue goes on to the next
+                // phase.
                 if (phase.MessageQueue.TryDequeue(out Mensaje message))
                 {
                     await NavigationService.Instance.PushAsyncPage(new MessageViewFixed(message, FinishUntimedView));
+                }
+                else
+                {
+                    await Siguiente().ConfigureAwait(false);
                 }
             }
             else
@@ -121,9 +125,11 @@ namespace Game5S.Features
 
             if (phase.MessageQueue != null)
             {
-                // With a non-null but empty queue nothing is pushed and Siguiente is not called.
+                // A non-null but empty queue goes on to the next phase, as FinishUntimedView does.
                 if (phase.MessageQueue?.TryDequeue(out message) ?? false)
                     await NavigationService.Instance.PushAsyncPage(new MessageViewFixed(message, FinishUntimedView));
+                else
+                    await Siguiente().ConfigureAwait(false);
             }
             else
                 await Siguiente().ConfigureAwait(false);

@@ -65,12 +65,12 @@ namespace Game5S.Features.Ejercicio1y2
             timer.Dispose();
         }
         /// <summary>
-        /// Raised on a pool thread every second; each tick adds exactly one second, so shown time
-        /// is whole seconds elapsed.
+        /// Raised on a pool thread every second and passed on to the main thread, where the taps
+        /// run too; each tick adds exactly one second, so shown time is whole seconds elapsed.
         /// </summary>
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            CurrentTime = CurrentTime.Add(new TimeSpan(0, 0, 1));
+            Device.BeginInvokeOnMainThread(() => CurrentTime = CurrentTime.Add(new TimeSpan(0, 0, 1)));
         }
 
         public async Task Numero_Tapped(Label label)

@@ -70,9 +70,9 @@ namespace Game5S.Features.Ejercicio3y4
 
         private void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            // Runs on a timer thread, not the UI thread; the binding picks up the change through
-            // OnPropertyChanged.
-            CurrentTime = CurrentTime.Add(new TimeSpan(0, 0, 1));
+            // Runs on a timer thread, so the change is made on the UI thread, where the binding
+            // picks it up through OnPropertyChanged.
+            Device.BeginInvokeOnMainThread(() => CurrentTime = CurrentTime.Add(new TimeSpan(0, 0, 1)));
         }
 
         public async Task Numero_Tapped(Label label)

@@ -37,8 +37,9 @@ namespace Game5S.Features.OpcionesPopup
             bool answer = await DisplayAlert(AppResources.AlertVolverInicio, AppResources.DeseaContinuar, AppResources.GRAL_Aceptar, AppResources.GRAL_Cancelar);
             if (answer == true)
             {
-                // Popups are closed before popping the page stack, so none remains above the start
-                // screen.
+                // Popups start closing before the page stack is popped, so none remains above the
+                // start screen; not awaited, as a closed popup no longer navigates the stack it
+                // covered.
                 PopupNavigation.Instance.PopAllAsync();
                 await Navigation.PopToRootAsync();
             }

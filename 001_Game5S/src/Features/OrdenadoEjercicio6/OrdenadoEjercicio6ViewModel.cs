@@ -56,7 +56,8 @@ namespace Game5S.Features.OrdenadoEjercicio6
         #region Timer
         public void Start_timer()
         {
-            // One-second ticks; Elapsed runs on a thread-pool thread, not the UI thread.
+            // One-second ticks; Elapsed runs on a thread-pool thread and hands each tick to the UI
+            // thread.
             timer = new Timer()
             {
                 Interval = 1000,
@@ -77,14 +78,16 @@ namespace Game5S.Features.OrdenadoEjercicio6
 
         void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-           
-            CurrentTime = CurrentTime.Add(new TimeSpan(0,0,1));
-            var fiveSeconds = new TimeSpan(0, 0, 5);
-            // Exactly at the fifth tick the options popup opens and the timer stops.
-            if (CurrentTime == fiveSeconds)
+            Device.BeginInvokeOnMainThread(async () =>
             {
-                OpcionesAction();
-            }
+                CurrentTime = CurrentTime.Add(new TimeSpan(0,0,1));
+                var fiveSeconds = new TimeSpan(0, 0, 5);
+                // Exactly at the fifth tick the options popup opens and the timer stops.
+                if (CurrentTime == fiveSeconds)
+                {
+                    await OpcionesAction();
+                }
+            });
         }
 
         #endregion

@@ -19,7 +19,7 @@ namespace Game5S.Helpers.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value;
+            return !(bool)value;
         }
 
         public object ProvideValue(IServiceProvider serviceProvider) => this;
