@@ -60,12 +60,6 @@ namespace weldeLix.Example
                     }
                 }
             });
-            // DataSyncManager creates its tables without waiting for them; the date queries need
-            // them at once.
-            foreach (var type in ExampleSyncConfig.Types)
-            {
-                await DatabaseManager.CreateTableIfNotExists(config.DatabaseName, type);
-            }
             await sync.ConfigureSync(config);
             Console.WriteLine($"[sync] master download: {await sync.StartMasterDownload()}");
         }

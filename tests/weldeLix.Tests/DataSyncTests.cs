@@ -27,9 +27,11 @@ namespace weldeLix.Tests
             public override bool MasterDownloadParallelExecution => Parallel;
             public List<(Type, List<Type>)> Masters { get; set; }
             public List<(Type, List<Type>)> Priority { get; set; }
+            public List<(Type, List<Type>)> Normal { get; set; }
             public override List<(Type, List<Type>)> GetMasterTypes() => Masters ?? base.GetMasterTypes();
             public override List<Type> GetMasterWithCountPhase() => Masters == null ? base.GetMasterWithCountPhase() : new List<Type> { typeof(List<DO_Familia>) };
             public override List<(Type, List<Type>)> GetPrioritySyncTypes() => Priority ?? base.GetPrioritySyncTypes();
+            public override List<(Type, List<Type>)> GetSyncTypes() => Normal ?? base.GetSyncTypes();
         }
 
         public DataSyncTests()
@@ -98,7 +100,12 @@ namespace weldeLix.Tests
             var config = new Config
             {
                 Parallel = true,
-                Masters = new List<(Type, List<Type>)> { (typeof(List<DO_Familia>), new List<Type>()), (typeof(List<DO_Producto>), new List<Type> { typeof(List<DO_Familia>) }) }
+                Masters = new List<(Type, List<Type>)>
+                {
+                    (typeof(List<DO_Familia>), new List<Type>()),
+                    (typeof(List<DO_Cliente>), new List<Type> { typeof(List<DO_Familia>) }),
+                    (typeof(List<DO_Producto>), new List<Type> { typeof(List<DO_Familia>), typeof(List<DO_Cliente>) })
+                }
             };
             var sync = await Configured(config);
             var ended = Ended(sync, SyncProcess.Masters);
@@ -112,6 +119,7 @@ namespace weldeLix.Tests
             var sent = Requests().Skip(before).ToList();
             Assert.True(Last(sent, "familia/count") < sent.FindIndex(r => r.StartsWith("/almacen/v1/familia/list")));
             Assert.True(Last(sent, "familia/list") < sent.FindIndex(r => r.StartsWith("/almacen/v1/producto/list")));
+            Assert.True(Last(sent, "cliente/list") < sent.FindIndex(r => r.StartsWith("/almacen/v1/producto/list")));
             Assert.Equal(2, await Rows(config, typeof(DO_Familia)));
             Assert.Equal(5, await Rows(config, typeof(DO_Producto)));
 
@@ -177,6 +185,17 @@ namespace weldeLix.Tests
 
             await ended;
             sync.AutomaticUpdate = false;
+            // A timer armed before that still runs its sync once; it ends before the next test.
+            await Task.Delay(1000);
+        }
+
+        [Fact]
+        public async Task ANormalSyncWithNothingToSendLetsTheNextOneStart()
+        {
+            var sync = await Configured(new Config { Normal = new List<(Type, List<Type>)>(), Priority = new List<(Type, List<Type>)>() });
+
+            Assert.Equal(SyncError.None, await sync.ExecuteManualSync());
+            Assert.Equal(SyncError.None, await sync.ExecuteManualSync().Timeout());
         }
 
         [Fact]

@@ -75,6 +75,10 @@ namespace weldeLix.Tests
             Assert.False(page.FindByName<StackLayout>("mainLayout").IsVisible);
             host.Do("tap salir");
             Assert.True(exited);
+            exited = false;
+            page.OnExitClick = null;
+            host.Do("tap salir");
+            Assert.False(exited);
 
             page.Lang = "en_US";
             Assert.Equal("SIGN IN", Text(page, "loginTitle"));

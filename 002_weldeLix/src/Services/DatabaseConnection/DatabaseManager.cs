@@ -97,13 +97,16 @@ namespace weldeLix.Services.DatabaseConnection
 
         private SQLiteAsyncConnection GetConnection(string db, bool copyFromAssets = false)
         {
-            // The dictionary has no lock, so concurrent first use of the same name can reach Add
-            // twice and throw on the duplicate key.
-            if (!Instance._connections.TryGetValue(db,out SQLiteAsyncConnection conn))
+            // The dictionary is locked, so concurrent first use of the same name creates one
+            // connection.
+            lock (_connections)
             {
-                conn = Instance.CreateConnection(db, copyFromAssets);
-            } 
-            return conn;
+                if (!Instance._connections.TryGetValue(db,out SQLiteAsyncConnection conn))
+                {
+                    conn = Instance.CreateConnection(db, copyFromAssets);
+                } 
+                return conn;
+            }
         }
 
         private SQLiteAsyncConnection CreateConnection(string db, bool copyFromAssets = false)

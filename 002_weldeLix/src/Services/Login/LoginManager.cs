@@ -55,14 +55,21 @@ namespace weldeLix.Services.Login
             return true;
         }
 
-        public void Login(string user, string password)
+        public async void Login(string user, string password)
         {
             _user = user;
             _password = password;
 
             if (_connected)
             {
-                _RequestLogin();
+                try
+                {
+                    await _RequestLogin();
+                }
+                catch (Exception e)
+                {
+                    _loginConfig.LoginExecutionError(LoginErrorType.LoginImproperlyUsed, e.Message);
+                }
             }
             else
             {

@@ -32,7 +32,7 @@ namespace weldeLix.Services.Navigation
 
         public void SetRootPage(Page page)
         {
-            if (!page.GetType().IsSubclassOf(typeof(NavigationPage)))
+            if (!(page is NavigationPage))
             {
                 page = new NavigationPage(page);
                 NavigationPage.SetHasNavigationBar(page, false);

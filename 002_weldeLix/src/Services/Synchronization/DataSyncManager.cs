@@ -475,13 +475,12 @@ namespace weldeLix.Services.Synchronization
                     if (mapping.type.IsGenericType && mapping.type.GetGenericTypeDefinition() == typeof(List<>))
                     {
                         Type innerType = mapping.type.GetGenericArguments().First();
-                        // Not awaited, so table creation can still be running when this method
-                        // returns.
-                        DatabaseManager.CreateTableIfNotExists(_databaseName, innerType);
+                        // Waited for, so every table exists when this method returns.
+                        DatabaseManager.CreateTableIfNotExists(_databaseName, innerType).GetAwaiter().GetResult();
                     }
                     else
                     {
-                        DatabaseManager.CreateTableIfNotExists(_databaseName, mapping.type);
+                        DatabaseManager.CreateTableIfNotExists(_databaseName, mapping.type).GetAwaiter().GetResult();
                     }
                     uid = Guid.NewGuid().ToString();
                     _masterTypes.TryAdd(mapping.type, uid);
@@ -513,11 +512,11 @@ namespace weldeLix.Services.Synchronization
                             if (depends.IsGenericType && depends.GetGenericTypeDefinition() == typeof(List<>))
                             {
                                 Type innerType = depends.GetGenericArguments().First();
-                                DatabaseManager.CreateTableIfNotExists(_databaseName, innerType);
+                                DatabaseManager.CreateTableIfNotExists(_databaseName, innerType).GetAwaiter().GetResult();
                             }
                             else
                             {
-                                DatabaseManager.CreateTableIfNotExists(_databaseName, depends);
+                                DatabaseManager.CreateTableIfNotExists(_databaseName, depends).GetAwaiter().GetResult();
                             }
                             blockingUid = Guid.NewGuid().ToString();
                             _masterTypes.TryAdd(depends, blockingUid);
@@ -574,9 +573,8 @@ namespace weldeLix.Services.Synchronization
                             {
                                 await _OnCountOKParallel(item.Key, requestResult as string, item.Value);
                             };
-                            // Only the first blocker that has a count phase is collected, because
-                            // the loop breaks on it. This request is held until that count is
-                            // expanded.
+                            // Every blocker that has a count phase is collected. This request is
+                            // held until each of those counts is expanded.
                             int countRequestBlockingRequestsCount = countRequest.BlockingRequests.Count;
                             for (int i = 0; i < countRequestBlockingRequestsCount; i++)
                             {
@@ -584,7 +582,7 @@ namespace weldeLix.Services.Synchronization
                                 if (_mastersWithCountPhase.Contains(blocker))
                                 {
                                     blockers.Add(blocker);
-                                    break;
+                                    continue;
                                 }
                             }
                         }
@@ -624,9 +622,9 @@ namespace weldeLix.Services.Synchronization
                             await _OnMasterOK(request, response_objects, ended);
                         };
                         typeRequest.OnFailed = _OnMasterError;
-                        // Blockers are copied in order until the first count-phase blocker is
-                        // reached. That blocker is recorded in the held-back set, and
-                        // _OnCountOKParallel adds its page uids later.
+                        // Blockers without a count phase are copied. Each count-phase blocker is
+                        // recorded in the held-back set, and _OnCountOKParallel adds its page uids
+                        // later.
                         if (_masterParallelExecution)
                         {
                             typeRequest.BlockingRequests = new List<string>();
@@ -642,7 +640,7 @@ namespace weldeLix.Services.Synchronization
                                 if (_mastersWithCountPhase.Contains(blocker))
                                 {
                                     blockers.Add(blocker);
-                                    break;
+                                    continue;
                                 }
                                 typeRequest.BlockingRequests.Add(blocker);
                             }
@@ -877,11 +875,11 @@ namespace weldeLix.Services.Synchronization
                     if (mapping.type.IsGenericType && mapping.type.GetGenericTypeDefinition() == typeof(List<>))
                     {
                         Type innerType = mapping.type.GetGenericArguments().First();
-                        DatabaseManager.CreateTableIfNotExists(_databaseName, innerType);
+                        DatabaseManager.CreateTableIfNotExists(_databaseName, innerType).GetAwaiter().GetResult();
                     }
                     else
                     {
-                        DatabaseManager.CreateTableIfNotExists(_databaseName, mapping.type);
+                        DatabaseManager.CreateTableIfNotExists(_databaseName, mapping.type).GetAwaiter().GetResult();
                     }
                     uid = Guid.NewGuid().ToString();
                     _syncTypes.TryAdd(mapping.type, uid);
@@ -907,11 +905,11 @@ namespace weldeLix.Services.Synchronization
                             if (depends.IsGenericType && depends.GetGenericTypeDefinition() == typeof(List<>))
                             {
                                 Type innerType = depends.GetGenericArguments().First();
-                                DatabaseManager.CreateTableIfNotExists(_databaseName, innerType);
+                                DatabaseManager.CreateTableIfNotExists(_databaseName, innerType).GetAwaiter().GetResult();
                             }
                             else
                             {
-                                DatabaseManager.CreateTableIfNotExists(_databaseName, depends);
+                                DatabaseManager.CreateTableIfNotExists(_databaseName, depends).GetAwaiter().GetResult();
                             }
                             bincoUid = Guid.NewGuid().ToString();
                             _syncTypes.TryAdd(depends, bincoUid);
@@ -950,11 +948,11 @@ namespace weldeLix.Services.Synchronization
                     if (mapping.type.IsGenericType && mapping.type.GetGenericTypeDefinition() == typeof(List<>))
                     {
                         Type innerType = mapping.type.GetGenericArguments().First();
-                        DatabaseManager.CreateTableIfNotExists(_databaseName, innerType);
+                        DatabaseManager.CreateTableIfNotExists(_databaseName, innerType).GetAwaiter().GetResult();
                     }
                     else
                     {
-                        DatabaseManager.CreateTableIfNotExists(_databaseName, mapping.type);
+                        DatabaseManager.CreateTableIfNotExists(_databaseName, mapping.type).GetAwaiter().GetResult();
                     }
                     uid = Guid.NewGuid().ToString();
                     _prioritySyncTypes.TryAdd(mapping.type, uid);
@@ -985,11 +983,11 @@ namespace weldeLix.Services.Synchronization
                             if (depends.IsGenericType && depends.GetGenericTypeDefinition() == typeof(List<>))
                             {
                                 Type innerType = depends.GetGenericArguments().First();
-                                DatabaseManager.CreateTableIfNotExists(_databaseName, innerType);
+                                DatabaseManager.CreateTableIfNotExists(_databaseName, innerType).GetAwaiter().GetResult();
                             }
                             else
                             {
-                                DatabaseManager.CreateTableIfNotExists(_databaseName, depends);
+                                DatabaseManager.CreateTableIfNotExists(_databaseName, depends).GetAwaiter().GetResult();
                             }
                             uidDependency = Guid.NewGuid().ToString();
                             _prioritySyncTypes.TryAdd(depends, uidDependency);
@@ -1017,41 +1015,53 @@ namespace weldeLix.Services.Synchronization
             {
                 if (!priority)
                 {
-                    // Taken for a normal sync. Released only when the last normal request
-                    // completes, so if no requests are built the lock is never released.
+                    // Taken for a normal sync. Released when the last normal request completes,
+                    // or at once when no requests are built.
                     await _syncLock.WaitAsync();
                 }
                 _processStarted?.OnNext(priority ? SyncProcess.PrioritySync : SyncProcess.NormalSync);
-                List<WebRequest> requests = await Task.Run(async () =>
+                List<WebRequest> requests;
+                try
                 {
-                    List<WebRequest> reqList = new List<WebRequest>();
-                    ConcurrentDictionary<Type, string> types = priority ? _prioritySyncTypes : _syncTypes;
-                    foreach (KeyValuePair<Type, string> item in types)
+                    requests = await Task.Run(async () =>
                     {
-                        WebRequest typeRequest = await _CreateWebrequest(priority ? SyncProcess.PrioritySync : SyncProcess.NormalSync, item.Key, item.Value);
-                        typeRequest.OnOK = async (WebRequest request, object response_objects, bool ended) =>
+                        List<WebRequest> reqList = new List<WebRequest>();
+                        ConcurrentDictionary<Type, string> types = priority ? _prioritySyncTypes : _syncTypes;
+                        foreach (KeyValuePair<Type, string> item in types)
                         {
-                            await _SyncRequestOK(request, response_objects, ended, priority);
-                        };
-                        typeRequest.OnFailed = (RequestManager.RequestErrorType requestErrorType, WebRequest requestExecuted, string requestResult, string errorGiven) =>
+                            WebRequest typeRequest = await _CreateWebrequest(priority ? SyncProcess.PrioritySync : SyncProcess.NormalSync, item.Key, item.Value);
+                            typeRequest.OnOK = async (WebRequest request, object response_objects, bool ended) =>
+                            {
+                                await _SyncRequestOK(request, response_objects, ended, priority);
+                            };
+                            typeRequest.OnFailed = (RequestManager.RequestErrorType requestErrorType, WebRequest requestExecuted, string requestResult, string errorGiven) =>
+                            {
+                                _OnSyncError(requestErrorType, requestExecuted, requestResult, errorGiven, priority);
+                            };
+                            reqList.Add(typeRequest);
+                        }
+                        // Extra requests join only the normal sync. Each run clones them, so the
+                        // registered templates are never sent themselves.
+                        if (!priority)
                         {
-                            _OnSyncError(requestErrorType, requestExecuted, requestResult, errorGiven, priority);
-                        };
-                        reqList.Add(typeRequest);
-                    }
-                    // Extra requests join only the normal sync. Each run clones them, so the
-                    // registered templates are never sent themselves.
+                            foreach (KeyValuePair<string, ExtraWebRequest> item in _extraRequests)
+                            {
+                                reqList.Add(item.Value.Clone());
+                            }
+                        }
+                        return reqList.OrderByDescending(arg => arg.BlockingRequests.Count).ToList();
+                    });
+                }
+                catch
+                {
                     if (!priority)
                     {
-                        foreach (KeyValuePair<string, ExtraWebRequest> item in _extraRequests)
-                        {
-                            reqList.Add(item.Value.Clone());
-                        }
+                        _syncLock.Release();
                     }
-                    return reqList.OrderByDescending(arg => arg.BlockingRequests.Count).ToList();
-                });
+                    throw;
+                }
                 // With zero requests the status stays as it was and no end event is raised, so
-                // nothing re-arms the timer for this process.
+                // nothing re-arms the timer for this process; a normal sync frees its lock.
                 if (requests.Count > 0)
                 {
                     if (priority)
@@ -1070,6 +1080,10 @@ namespace weldeLix.Services.Synchronization
                     {
                         RequestManager.Instance.CreateRequest(req);
                     }
+                }
+                else if (!priority)
+                {
+                    _syncLock.Release();
                 }
             }
             else
@@ -1433,9 +1447,8 @@ namespace weldeLix.Services.Synchronization
                 };
                 request.OnFailed = (RequestManager.RequestErrorType requestErrorType, WebRequest requestExecuted, string requestResult, string errorGiven) =>
                 {
-                    // The error is reported under PrioritySync even though extra requests run in
-                    // the normal sync.
-                    _OnSyncError(requestErrorType, requestExecuted, requestResult, errorGiven, true);
+                    // Extra requests run in the normal sync, so the error is reported under it.
+                    _OnSyncError(requestErrorType, requestExecuted, requestResult, errorGiven, false);
                     request.OnError?.Invoke(requestErrorType, requestExecuted, requestResult, errorGiven);
                 };
                 request.ID = uid;

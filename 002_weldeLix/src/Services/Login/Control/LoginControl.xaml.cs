@@ -183,9 +183,8 @@ namespace weldeLix.Services.Login.Control
         private static void _OnExitClickChange(BindableObject bindable, object oldValue, object newValue)
         {
             var obj = (LoginControl)bindable;
-            // Each change replaces the command; a null action still yields a Command wrapping
-            // null.
-            obj.exitButton.Command = new Command((Action)newValue);
+            // Each change replaces the command; a null action leaves the button without one.
+            obj.exitButton.Command = newValue == null ? null : new Command((Action)newValue);
         }
         #endregion
 
@@ -506,14 +505,14 @@ namespace weldeLix.Services.Login.Control
                     await LoginManager.Instance.CheckLogin(user, pass, new TimeSpan(LoginValidityDays, 0, 0, 0)) :
                     await LoginManager.Instance.CheckLogin(user, pass);
 
-                // Only Ok is handled here by invoking OnLoginOk directly; every other listed
-                // result falls back to a full LoginManager login, whose outcome arrives through
+                // Only Ok is handled here, through _OnLoginOK directly; every other listed result
+                // falls back to a full LoginManager login, whose outcome arrives through
                 // _OnLoginOK or _OnLoginError. A result not listed here leaves the button hidden
                 // and the spinner running.
                 switch (logoutOk)
                 {
                     case LoginManager.LoginCheckResult.Ok:
-                        this.OnLoginOk?.Invoke(login);
+                        this._OnLoginOK(login);
                         break;
 
                     case LoginManager.LoginCheckResult.UserChanged:
